@@ -45,6 +45,7 @@ namespace SYSANO
                               
         protected override void OnStop()
         {
+            CTISFunctions.dipose();
         }
 
         protected override void Dispose(bool disposing)
