@@ -70,12 +70,6 @@ namespace SYSANO
         private static void ServerOperation(inJson inPar)
         {
             bool start = inPar.Command == "StartServer";
-            if (CTISFunctions.ServerInOperation)
-            {
-                ServiceResponse.SendResult("Admin", inPar.Command, null, inPar.CustomParam, "4001", "Server operation in progress");
-                return;
-            }
-
             CTISFunctions.ServerInOperation = true;
             CTISFunctions.ServerProcess = inPar.Command;
             try

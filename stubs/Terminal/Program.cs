@@ -120,8 +120,10 @@ namespace Terminal
             if (string.IsNullOrEmpty(type) || string.IsNullOrEmpty(amount))
                 answer = "response=3&responsetext=" + HttpUtility.UrlEncode("type and amount are required") + "&response_code=300";
             else if (decimal.TryParse(amount, NumberStyles.Number, CultureInfo.InvariantCulture, out value) && value > 0)
-                answer = "response=1&responsetext=SUCCESS&authcode=" + "A" + Interlocked.Increment(ref sequence).ToString("D5")
-                    + "&transactionid=" + sequence.ToString("D10") + "&response_code=100";
+            {
+                int seq = Interlocked.Increment(ref sequence);
+                answer = "response=1&responsetext=SUCCESS&authcode=A" + seq.ToString("D5") + "&transactionid=" + seq.ToString("D10") + "&response_code=100";
+            }
             else
                 answer = "response=2&responsetext=DECLINE&response_code=200";
             return answer + "&type=" + HttpUtility.UrlEncode(type ?? "") + "&amount=" + HttpUtility.UrlEncode(amount ?? "")
