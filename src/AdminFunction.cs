@@ -74,19 +74,21 @@ namespace SYSANO
             CTISFunctions.ServerProcess = inPar.Command;
             try
             {
-                ServiceController serv = new ServiceController("Creditcall-ChipDNAServer");
                 Timer tm = new Timer(1000);
                 tm.AutoReset = true;
                 tm.Elapsed += new ElapsedEventHandler(CTISFunctions.timer_process);
-                if (start)
+                using (ServiceController serv = new ServiceController("Creditcall-ChipDNAServer"))
                 {
-                    CTISFunctions.Starttm = tm;
-                    serv.Start();
-                }
-                else
-                {
-                    CTISFunctions.stoptm = tm;
-                    serv.Stop();
+                    if (start)
+                    {
+                        CTISFunctions.Starttm = tm;
+                        serv.Start();
+                    }
+                    else
+                    {
+                        CTISFunctions.stoptm = tm;
+                        serv.Stop();
+                    }
                 }
                 tm.Start();
             }

@@ -137,6 +137,7 @@ namespace SYSANO
                     {
                         WinLog.WriteWarning("Connection count exceed 1, close the lastest connection");
                         ServiceResponse.SendResult("Admin", "Connect", null, null, "1001", "Only one connection is allowed!");
+                        allSockets.Remove(socket);
                         socket.Close();
                         return;
                     }
@@ -164,6 +165,9 @@ namespace SYSANO
 
                 socket.OnClose = () =>
                 {
+                    if (!allSockets.Contains(socket))
+                        return;
+
                     if (ServerCheckLoopFlag)
                         ServerCheckTimer.Stop();
 
@@ -223,7 +227,7 @@ namespace SYSANO
 
             if (allSockets.Count > 0)
             {
-                foreach (IWebSocketConnection socket in allSockets)
+                foreach (IWebSocketConnection socket in allSockets.ToList())
                 {
                     socket.Close();
                 }
@@ -387,7 +391,7 @@ namespace SYSANO
                     switch (CheckPOSModel(posModel))
                     {
                         case "CreditCall":
-                            if (null == client)
+                            if (null == client || creditcallclientclosed)
                             {
                                 WinLog.WriteWarning("Client is null, need do client init first");
                                 ServiceResponse.SendResult(type, command, posModel, inPar.CustomParam, "-0002", "Need do Admin Init first!");
@@ -483,7 +487,7 @@ namespace SYSANO
         public static string GetServiceConfigNodeValue(string nodename)
         {
 
-            string value = "";
+            string value = "NOT FOUND";
 
             XmlDocument xmldoc = new XmlDocument();
 
@@ -504,6 +508,7 @@ namespace SYSANO
             catch (Exception e)
             {
                 WinLog.WriteErrorLog("Open config.xml get exception: " + e.Message);
+                return "ERR";
             }
 
             XmlNode xmlnode = xmldoc.SelectSingleNode("CTIS");
@@ -543,7 +548,7 @@ namespace SYSANO
                         }
                         break;
                     default:
-                        WinLog.WriteWarning("Key " + nodename + " is not supported in config.xml");
+                        WinLog.WriteWarning("Key " + xn.Name + " is not supported in config.xml");
                         value = "NOT FOUND";
                         break;
                 }
@@ -571,8 +576,8 @@ namespace SYSANO
                             Starttm.Stop();
                             ServiceResponse.SendResult("Admin", "StartServer", null, SrvOperCusPara, "4001", "Server start failed");
                         }
+                        ServerInOperation = false;
                     }
-                    ServerInOperation = false;
                     break;
                 case "StopServer":
                     switch (serv.Status)
@@ -580,6 +585,7 @@ namespace SYSANO
                         case ServiceControllerStatus.Stopped:
                             stoptm.Stop();
                             ServiceResponse.SendResult("Admin", "StopServer", null, SrvOperCusPara, "4000", "Server kill succeed");
+                            ServerInOperation = false;
 
                             break;
                         case ServiceControllerStatus.StopPending:
@@ -588,12 +594,13 @@ namespace SYSANO
                         default:
                             stoptm.Stop();
                             ServiceResponse.SendResult("Admin", "StopServer", null, SrvOperCusPara, "4001", "Server kill failed");
+                            ServerInOperation = false;
 
                             break;
                     }
-                    ServerInOperation = false;
                     break;
             }
+            serv.Close();
         }
 
         public static void CA_Load(string certpath)
@@ -684,7 +691,8 @@ namespace SYSANO
             {
                 foreach (Parameter para in inPar.parameterset.ToList())
                 {
-                    UpdateServerConfigXml(para.Key, para.Value);
+                    if (!UpdateServerConfigXml(para.Key, para.Value))
+                        throw new Exception("cannot update " + para.Key);
                 }
 
                 ServiceResponse.SendResult(inPar.Type, inPar.Command, inPar.POSModel, inPar.CustomParam, "5000", "Update complete");
@@ -1226,7 +1234,7 @@ namespace SYSANO
         public static string CheckPOSModel(string posmodel)
         {
             string value = "";
-            if (posmodel.Equals("General"))
+            if (posmodel == "General")
             {
                 return posmodel;
             }

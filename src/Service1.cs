@@ -41,6 +41,7 @@ namespace SYSANO
                 // The timer keeps firing every 5 s until the stop has been issued.
                 tm.Stop();
             }
+            sc.Close();
         }
                               
         protected override void OnStop()

@@ -29,8 +29,15 @@ namespace SYSANO
             catch(Exception ex)
             {
                 // The failure message is written again through the same log object, with the same
-                // source.
-                log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                // source; should that fail too, it goes to the console, so the caller never sees it.
+                try
+                {
+                    log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Write EventLog get error: " + e.Message);
+                }
             }
         }
         public void WriteWarning(string message)
@@ -42,7 +49,14 @@ namespace SYSANO
             }
             catch(Exception ex)
             {
-                log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                try
+                {
+                    log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Write EventLog get error: " + e.Message);
+                }
             }
         }
         public void WriteInfo(string message)
@@ -54,7 +68,14 @@ namespace SYSANO
             }
             catch (Exception ex)
             {
-                log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                try
+                {
+                    log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Write EventLog get error: " + e.Message);
+                }
             }
         }
     }

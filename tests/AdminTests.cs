@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using System;
 using Xunit;
 
 namespace SYSANO.Tests
@@ -23,15 +24,38 @@ namespace SYSANO.Tests
         }
 
         [Fact]
-        public void A_second_client_is_closed_and_1001_goes_to_the_first()
+        public void A_second_client_is_closed_and_1001_goes_to_the_first_whose_session_goes_on()
         {
             using (Client first = new Client())
             {
+                Assert.Equal("2000", (string)Admin(first, "Init", "Miura-M010", "")["Result"]);
                 using (Client second = new Client())
                 {
                     Assert.Null(second.Connected);
                 }
                 Assert.Equal("1001", (string)first.Next()["Result"]);
+
+                Assert.Equal("ServerStatusHeartBeat", (string)first.Next(true)["EventName"]);
+                Assert.Equal("ServerStatusHeartBeat", (string)first.Next(true)["EventName"]);
+                Assert.Equal("3000", (string)first.Send("{'Type':'Transaction','Command':'GetVersion','POSModel':'Miura-M010'}")["Result"]);
+            }
+        }
+
+        [Fact]
+        public void Writing_to_an_event_log_that_cannot_be_written_throws_nothing()
+        {
+            string type = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE");
+            try
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Service.Dir + "config.xml/eventlog");
+                WindowsEventLog log = new WindowsEventLog();
+                log.WriteErrorLog("error");
+                log.WriteWarning("warning");
+                log.WriteInfo("info");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", type);
             }
         }
 

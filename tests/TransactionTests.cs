@@ -80,7 +80,7 @@ namespace SYSANO.Tests
         }
 
         [Fact]
-        public void CreditCall_command_after_the_client_was_closed_brings_the_error_event()
+        public void A_CreditCall_transaction_after_the_client_was_closed_gets_0002()
         {
             using (Client client = new Client())
             {
@@ -88,9 +88,7 @@ namespace SYSANO.Tests
             }
             using (Client client = new Client())
             {
-                JObject error = Transaction(client, "Miura-M010", "GetVersion", "");
-                Assert.Equal("Error", (string)error["EventName"]);
-                Assert.Contains("disposed", (string)error["Parameters"]["exception"]);
+                Assert.Equal("-0002", (string)Transaction(client, "Miura-M010", "GetVersion", "")["Result"]);
             }
         }
 
