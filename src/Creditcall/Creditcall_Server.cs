@@ -19,8 +19,10 @@ namespace Creditcall
         {
             try
             {
-                ServiceController serv = new ServiceController("Creditcall-ChipDNAServer");
-                return serv.Status == ServiceControllerStatus.Running;
+                using (ServiceController serv = new ServiceController("Creditcall-ChipDNAServer"))
+                {
+                    return serv.Status == ServiceControllerStatus.Running;
+                }
             }
             catch (Exception e)
             {
