@@ -38,7 +38,7 @@ namespace SYSANO
         private static bool AutoDisconnect = false;
         private static int AutoDisconnectTimeout = 300000;
         private static bool ServerCheckLoopFlag = false;
-        private static int ServerCehckInterval = 10000;
+        private static int ServerCheckInterval = 10000;
 
         public static string ConfigFile = "config.xml";
         public static string Path = null;
@@ -66,7 +66,7 @@ namespace SYSANO
         public static System.Timers.Timer Starttm;
         public static System.Timers.Timer stoptm;
 
-        public static System.Timers.Timer DataRecivingTimer = null;
+        public static System.Timers.Timer DataReceivingTimer = null;
         public static System.Timers.Timer ServerCheckTimer = null;
 
         public static NMI_Client nmi = new NMI_Client();
@@ -144,15 +144,15 @@ namespace SYSANO
 
                     if (AutoDisconnect)
                     {
-                        DataRecivingTimer = new System.Timers.Timer(AutoDisconnectTimeout);
-                        DataRecivingTimer.AutoReset = true;
-                        DataRecivingTimer.Elapsed += new ElapsedEventHandler(DataReceivingTimeout);
-                        DataRecivingTimer.Start();
+                        DataReceivingTimer = new System.Timers.Timer(AutoDisconnectTimeout);
+                        DataReceivingTimer.AutoReset = true;
+                        DataReceivingTimer.Elapsed += new ElapsedEventHandler(DataReceivingTimeout);
+                        DataReceivingTimer.Start();
                     }
 
                     if (ServerCheckLoopFlag)
                     {                        
-                        ServerCheckTimer = new System.Timers.Timer(ServerCehckInterval);
+                        ServerCheckTimer = new System.Timers.Timer(ServerCheckInterval);
                         ServerCheckTimer.AutoReset = true;
                         ServerCheckTimer.Elapsed += new ElapsedEventHandler(ServerCheckTimeout);
                         ServerCheckTimer.Start();
@@ -172,7 +172,7 @@ namespace SYSANO
                         ServerCheckTimer.Stop();
 
                     if (AutoDisconnect)
-                        DataRecivingTimer.Stop();
+                        DataReceivingTimer.Stop();
 
                     allSockets.Remove(socket);
                     Creditcall_CloseClient();
@@ -203,8 +203,8 @@ namespace SYSANO
         {
             if (AutoDisconnect)
             {
-                DataRecivingTimer.Stop();
-                DataRecivingTimer.Start();
+                DataReceivingTimer.Stop();
+                DataReceivingTimer.Start();
             }
         }
         private static void ServerCheckTimeout(object sender, ElapsedEventArgs e)
@@ -223,7 +223,7 @@ namespace SYSANO
         }
         private static void DataReceivingTimeout(object sender, ElapsedEventArgs e)
         {
-            DataRecivingTimer.Stop();
+            DataReceivingTimer.Stop();
 
             if (allSockets.Count > 0)
             {
@@ -353,21 +353,21 @@ namespace SYSANO
             }
 
 
-            string ServerCehckIntervalStr = GetConfig(ConfigFile, "CheckServerInterval");
-            if (!ServerCehckIntervalStr.Equals("") && !ServerCehckIntervalStr.Equals("ERR"))
+            string ServerCheckIntervalStr = GetConfig(ConfigFile, "CheckServerInterval");
+            if (!ServerCheckIntervalStr.Equals("") && !ServerCheckIntervalStr.Equals("ERR"))
             {
                 try
                 {
-                    ServerCehckInterval = int.Parse(ServerCehckIntervalStr);
+                    ServerCheckInterval = int.Parse(ServerCheckIntervalStr);
                 }
                 catch (Exception e)
                 {
-                    ServerCehckInterval = 10000;
+                    ServerCheckInterval = 10000;
                 }
             }
             else
             {
-                ServerCehckInterval = 10000;
+                ServerCheckInterval = 10000;
             }
 
             return true;
@@ -836,7 +836,7 @@ namespace SYSANO
             switch (command)
             {
                 case "StartTransaction":
-                    EquinoxSocket_Client.EquonixSocket_SendTrans(inPar);
+                    EquinoxSocket_Client.EquinoxSocket_SendTrans(inPar);
                     break;
                 default:
                     WinLog.WriteWarning("Unsupported Command: " + command);
@@ -1454,7 +1454,7 @@ namespace SYSANO
             }
         }
 
-        public static void dipose()
+        public static void Dispose()
         {
             if (null != server)
             {

@@ -15,7 +15,7 @@ namespace SYSANO
     {
         private static WindowsEventLog WinLog = new WindowsEventLog();
 
-        public static void EquonixSocket_SendTrans(inJson inPar)
+        public static void EquinoxSocket_SendTrans(inJson inPar)
         {
             try
             {

@@ -46,7 +46,7 @@ namespace SYSANO
                               
         protected override void OnStop()
         {
-            CTISFunctions.dipose();
+            CTISFunctions.Dispose();
         }
 
         protected override void Dispose(bool disposing)

@@ -99,7 +99,7 @@ namespace SYSANO.Tests
 
         public void Dispose()
         {
-            CTISFunctions.dipose();
+            CTISFunctions.Dispose();
             foreach (Process process in standIns)
                 process.Kill();
         }
