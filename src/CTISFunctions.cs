@@ -626,17 +626,17 @@ namespace SYSANO
             }
 
 
-            X509Store ff_localMachineStore = null;
+            X509Store localMachineStore = null;
 
             try
             {
                 if (CertStore.Equals("AuthRoot"))
                 {
-                    ff_localMachineStore = new X509Store(StoreName.AuthRoot, StoreLocation.LocalMachine);
+                    localMachineStore = new X509Store(StoreName.AuthRoot, StoreLocation.LocalMachine);
                 }
                 else
                 {
-                    ff_localMachineStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+                    localMachineStore = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                 }
             }
 
@@ -649,11 +649,11 @@ namespace SYSANO
 
             try
             {
-                ff_localMachineStore.Open(OpenFlags.ReadWrite);
+                localMachineStore.Open(OpenFlags.ReadWrite);
 
-                ff_localMachineStore.Add(rootCert);
+                localMachineStore.Add(rootCert);
 
-                ff_localMachineStore.Close();
+                localMachineStore.Close();
             }
             catch (Exception e)
             {
@@ -1015,12 +1015,12 @@ namespace SYSANO
                     break;
                 case "EquinoxSerial":
                 case "EquinoxSocket":
-                    string EquinoxActsString = "";
-                    JToken gothead = null;
+                    string EquinoxParaString = "";
+                    JToken paraToken = null;
                     try
                     {
-                        gothead = JsonBody["Parameters"];
-                        EquinoxActsString = gothead.ToString();
+                        paraToken = JsonBody["Parameters"];
+                        EquinoxParaString = paraToken.ToString();
                     }
                     catch (Exception e)
                     {
@@ -1029,26 +1029,26 @@ namespace SYSANO
                    
                     try
                     {
-                        inPar.JSONparameter = JObject.Parse(EquinoxActsString);
+                        inPar.JSONparameter = JObject.Parse(EquinoxParaString);
                     }catch(Exception e)
                     {
                         WinLog.WriteErrorLog("parse parameters into JObject get exception:" + e.Message);
                     }
 
-                    if(null != gothead["header"])
-                            inPar.EquinoxSocket_Header = (JObject)gothead["header"];
+                    if(null != paraToken["header"])
+                            inPar.EquinoxSocket_Header = (JObject)paraToken["header"];
 
-                    if (null != gothead["data"])
-                        inPar.EquinoxSocket_body = (JObject)gothead["data"];
+                    if (null != paraToken["data"])
+                        inPar.EquinoxSocket_body = (JObject)paraToken["data"];
                     if (null != JsonBody["indicator"])
                         inPar.EquinoxSerial_indicator = (string)JsonBody["indicator"];
                     break;
                 
                 case "Moneris":
-                    string ActsString = "";
+                    string ParaString = "";
                     try
                     {
-                        ActsString = JsonBody["Parameters"].ToString();
+                        ParaString = JsonBody["Parameters"].ToString();
                     }
                     catch (Exception e)
                     {
@@ -1058,14 +1058,14 @@ namespace SYSANO
 
                     if (inPar.Command == "SetConfig" || inPar.Command == "GetConfig")
                     {
-                        inPar.JSONparameter = JObject.Parse(ActsString);
+                        inPar.JSONparameter = JObject.Parse(ParaString);
                     }
                     else
                     {
-                        WinLog.WriteInfo("parameters working :" + ActsString);
+                        WinLog.WriteInfo("parameters working :" + ParaString);
                         try
                         {
-                            inPar.cmder = JsonConvert.DeserializeObject<Commander>(ActsString);
+                            inPar.cmder = JsonConvert.DeserializeObject<Commander>(ParaString);
                         }
                         catch (Exception e)
                         {
