@@ -428,7 +428,7 @@ namespace SYSANO
         }
 
 
-        /*Fucntions for Admin class commands*/
+        /*Functions for Admin class commands*/
         public static void GetServiceConfig(inJson inPar)
         {
             int handled = 0;
@@ -759,7 +759,6 @@ namespace SYSANO
             string command = inPar.Command;
             string type = inPar.Type;
             string posModel = inPar.POSModel;
-            string filename = inPar.FileName;
 
             WinLog.WriteInfo("Enter Creditcall Transaction Mapping function, command: " + command);
 
@@ -829,7 +828,6 @@ namespace SYSANO
             string command = inPar.Command;
             string type = inPar.Type;
             string posModel = inPar.POSModel;
-            string filename = inPar.FileName;
 
             WinLog.WriteInfo("Enter Equinox Socket Transaction Mapping function, command: " + command);
 
@@ -850,7 +848,6 @@ namespace SYSANO
             string command = inPar.Command;
             string type = inPar.Type;
             string posModel = inPar.POSModel;
-            string filename = inPar.FileName;
 
             WinLog.WriteInfo("Enter Creditcall Transaction Mapping function, command: " + command);
 
