@@ -28,16 +28,7 @@ namespace SYSANO
             }
             catch(Exception ex)
             {
-                // The failure message is written again through the same log object, with the same
-                // source; should that fail too, it goes to the console, so the caller never sees it.
-                try
-                {
-                    log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine("Write EventLog get error: " + e.Message);
-                }
+                WriteFailure(ex);
             }
         }
         public void WriteWarning(string message)
@@ -49,14 +40,7 @@ namespace SYSANO
             }
             catch(Exception ex)
             {
-                try
-                {
-                    log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine("Write EventLog get error: " + e.Message);
-                }
+                WriteFailure(ex);
             }
         }
         public void WriteInfo(string message)
@@ -68,14 +52,23 @@ namespace SYSANO
             }
             catch (Exception ex)
             {
-                try
-                {
-                    log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
-                }
-                catch (Exception e)
-                {
-                    Console.WriteLine("Write EventLog get error: " + e.Message);
-                }
+                WriteFailure(ex);
+            }
+        }
+
+        /// <summary>
+        /// The failure message is written again through the same log object, with the same source;
+        /// should that fail too, it goes to the console, so the caller never sees it.
+        /// </summary>
+        private void WriteFailure(Exception ex)
+        {
+            try
+            {
+                log.WriteEntry("Write EventLog get error: " + ex.Message, System.Diagnostics.EventLogEntryType.Error);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("Write EventLog get error: " + e.Message);
             }
         }
     }
