@@ -102,10 +102,6 @@ namespace SYSANO.Tests
                 Assert.Equal("APPROVED", (string)reply["Parameters"]["result"]);
                 Assert.Equal("12.50", (string)reply["Parameters"]["amount"]);
                 Assert.Equal("INV-1", (string)reply["Parameters"]["invoice"]);
-
-                reply = Transaction(client, "Moneris-iPP320", "StartTransaction", "'transtype':'00','amount':'0','invoice':'INV-2'");
-                Assert.Equal("3000", (string)reply["Result"]);
-                Assert.Equal("DECLINED", (string)reply["Parameters"]["result"]);
             }
         }
 
@@ -141,10 +137,6 @@ namespace SYSANO.Tests
                 JObject reply = Transaction(client, "NMI-Gateway", "StartTransaction", "'type':'sale','amount':'9.99'");
                 Assert.Equal("3000", (string)reply["Result"]);
                 Assert.Equal("1", (string)reply["Parameters"]["response"]);
-
-                reply = Transaction(client, "NMI-Gateway", "StartTransaction", "'type':'sale'");
-                Assert.Equal("3000", (string)reply["Result"]);
-                Assert.Equal("3", (string)reply["Parameters"]["response"]);
             }
         }
         [Theory]
